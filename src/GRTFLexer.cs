@@ -1,0 +1,12 @@
+namespace Telvovio.Documents.Rtf
+{
+    public enum GRTFLexerTag
+    {
+        EOF,
+        COMMAND,
+        SYMBOL,
+        BGROUP,
+        EGROUP,
+        TEXT,
+    }
+}

@@ -1,0 +1,9 @@
+namespace Telvovio.Documents
+{
+    public enum Zarovnani
+    {
+        Left,
+        Right,
+        Center
+    }
+}

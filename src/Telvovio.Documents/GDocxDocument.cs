@@ -175,7 +175,7 @@ namespace Telvovio.Documents
             byte[] newInput = new byte[originalStream.Length];
             originalStream.CopyTo(newInput, 0); // není pak originalní - tudíž by to potencionálně ukládalo jednu předešlou verzi
 
-            string outputDocxPath = GTempFiles.CreateTempDirectory() + "\\" + "tmp" + "." + nameType; //random adresář
+            string outputDocxPath = Path.Combine(GTempFiles.CreateTempDirectory(), "tmp" + "." + nameType); //random adresář
 
             string contentType = "";
             if (nameType == "dotmx" || nameType == "dotm")
@@ -290,7 +290,7 @@ namespace Telvovio.Documents
                 string randomFileName = Path.GetRandomFileName();
                 string oldNameExtension = oldname.Split('.').Last();
                 if (oldNameExtension == "dotm") { oldNameExtension = ("docm"); } else if (oldNameExtension == "dotx") { oldNameExtension = ("docx"); }
-                string outputDocxPath = GTempFiles.CreateTempDirectory() + "\\" + randomFileName.Remove(randomFileName.Length - 4) + '.' + oldNameExtension;
+                string outputDocxPath = Path.Combine(GTempFiles.CreateTempDirectory(), randomFileName.Remove(randomFileName.Length - 4) + '.' + oldNameExtension);
 
 
                 //SaveAs
@@ -324,7 +324,7 @@ namespace Telvovio.Documents
                     //SaveAs word v js
                     var application = new Microsoft.Office.Interop.Word.ApplicationClass();
                     string tempNameConvert = Path.GetRandomFileName();
-                    string outputDocxPathConverted = GTempFiles.CreateTempDirectory() + "\\" + tempNameConvert.Remove(tempNameConvert.Length - 4) + '.' + application.DefaultSaveFormat;
+                    string outputDocxPathConverted = Path.Combine(GTempFiles.CreateTempDirectory(), tempNameConvert.Remove(tempNameConvert.Length - 4) + '.' + application.DefaultSaveFormat);
 
                     object t = System.Reflection.Missing.Value;
                     FileInfo outputDocx = new FileInfo(outputDocxPath);

@@ -636,18 +636,6 @@ namespace Telvovio.Documents.Rtf
 
     #region Lexer
     /// <summary>
-    /// Lexer tag
-    /// </summary>
-    public enum GRTFLexerTag
-    {
-        EOF,
-        BGROUP,
-        EGROUP,
-        COMMAND,
-        SYMBOL,
-        TEXT
-    };
-    /// <summary>
     /// Lexer "tag"
     /// </summary>
     public class GRTFLexer
@@ -841,139 +829,6 @@ namespace Telvovio.Documents.Rtf
     #endregion
 
     #region Parser
-    public class GRTFControl
-    {
-        public GRTFParsedDocument Document;
-        public long OffsetStart = -1;
-        public long OffsetEnd = -1;
-
-        public GRTFControl(GRTFParsedDocument doc)
-        {
-            Document = doc;
-        }
-        public virtual string Text { get { return "<control/>"; } }
-        public override string ToString()
-        {
-            return Text;
-        }
-    }
-    public class GRTFText : GRTFControl
-    {
-        public string ValueText;
-        public GRTFText(GRTFParsedDocument doc, string text)
-            : base(doc)
-        {
-            ValueText = text;
-        }
-        public void SetText(string value)
-        {
-            ValueText = value;
-        }
-
-        public override string Text
-        {
-            get { return ValueText; }
-        }
-    }
-    public class GRTFSymbol : GRTFControl
-    {
-        public string Command;
-        public GRTFSymbol(GRTFParsedDocument doc, string ssymb) : base(doc)
-        {
-            Command = ssymb;
-        }
-        public override string Text { get { return Command; } }
-    }
-    public class GRTFDestination : GRTFControl
-    {
-        public string Command;
-        public GRTFDestination(GRTFParsedDocument doc, string cmd, GRTFGroup g) : base(doc)
-        {
-            Command = cmd;
-            this.OffsetStart = g.OffsetStart;
-            this.OffsetEnd = g.OffsetEnd;
-        }
-        public override string Text
-        {
-            get
-            {
-                return "\\*" + Command;
-            }
-        }
-    }
-
-    public class GRTFCommand : GRTFControl
-    {
-        public string Command;
-        public int Argument = int.MinValue;
-        public bool SingleChar = false;
-        public GRTFCommand(GRTFParsedDocument doc, string cmd) : base(doc)
-        {
-            SetCommand(cmd);
-        }
-        public void SetCommand(string cmd)
-        {
-            bool f1 = false;
-            bool f2 = false;
-            int i = 0;
-            int j;
-            for (; ; i++)
-            {
-                if (i >= cmd.Length)
-                    break;
-                char c = cmd[i];
-                if (c >= '0' && c <= '9')
-                    f1 = true;
-                else
-                {
-                    if (c == '-' && i == 0)
-                        f1 = true;
-                    else
-                        f2 = true;
-                }
-                if (f1 && f2)
-                    break;
-            }
-            if (f1 && f2)
-            {
-                Command = cmd.Substring(1, i - 1);
-                j = i;
-                for (i++; i < cmd.Length; i++)
-                {
-                    char c = cmd[i];
-                    if (c < '0' || c > '9')
-                        break;
-                }
-                Argument = int.Parse(cmd.Substring(j, i - j));
-            }
-            else if (f1)
-            {
-                Command = cmd.Substring(1);
-                Argument = int.Parse(Command);
-            }
-            else
-            {
-                Command = cmd.Substring(1);
-                SingleChar = Command.Length == 1 && Command[0] == '*';
-            }
-        }
-        public GRTFCommand(GRTFParsedDocument doc, string cmd, GRTFGroup g) : base(doc)
-        {
-            this.OffsetStart = g.OffsetStart;
-            this.OffsetEnd = g.OffsetEnd;
-            SetCommand(cmd);
-        }
-        public override string Text
-        {
-            get
-            {
-                if (Argument != int.MinValue)
-                    return "\\" + Command + Argument.ToString(CultureInfo.InvariantCulture);
-                else
-                    return (SingleChar ? "\\" + Command : "\\" + Command + ' ');
-            }
-        }
-    }
     public class GRTFParsedDocument : GRTFGroup
     {
         internal Encoding m_enc;
@@ -1004,6 +859,10 @@ namespace Telvovio.Documents.Rtf
     internal class GRTFParser
     {
         private GRTFLexer m_lex;
+        static GRTFParser()
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        }
         public GRTFParser(Stream s)
         {
             m_lex = new GRTFLexer(s);

@@ -662,7 +662,7 @@ namespace Telvovio.Documents.Rtf
         {
             get
             {
-                if (m_input == null)
+                if (m_input == null || !m_input.CanSeek)
                     return -1;
                 long pp = m_input.Position;
                 if (poke != null)

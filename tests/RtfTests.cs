@@ -40,6 +40,19 @@ public class RtfTests
     }
 
     [Fact]
+    public void FeedFieldsWhoseInstructionsHoldOnlyInsrsid()
+    {
+        const string rtf = @"{\rtf1\ansi\ansicpg1250\deff0{\fonttbl{\f0 Arial;}}\pard "
+            + @"Prijmeni: {\field\flddirty{\*\fldinst {\insrsid2  FORMTEXT }{\insrsid2 {\*\formfield{\fftype0\fftypetxt0{\*\ffname Prijmeni}{\*\ffstattext MSWField: Zadatel.Prijmeni}}}}}{\fldrslt {\noproof\insrsid2 Svoboda}}}\par "
+            + @"Podpis: {\field{\*\fldinst {\insrsid2 MACROBUTTON MSWField(Podpis) }}{\fldrslt {\insrsid2 [podpis]}}}\par }";
+        var document = new GRTFDocument("zadost.rtf", new MemoryStream(Encoding.ASCII.GetBytes(rtf)));
+        document.Feed(Data.Row("Zadatel", "Prijmeni", "Nováková", "Podpis", "Novák"));
+        const string expected = "Zadatel.Prijmeni: Nováková\nPodpis: Novák\n";
+        Assert.Equal(expected, Data.Text(document.Extract()));
+        Assert.Equal(expected, Data.Text(new GRTFDocument("out.rtf", Data.Save(document, "out.rtf")).Extract()));
+    }
+
+    [Fact]
     public void FeedRules()
     {
         var document = new GRTFDocument(Data.PathOf("form.rtf"));

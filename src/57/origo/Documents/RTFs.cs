@@ -92,7 +92,8 @@ namespace Telvovio.Documents.Rtf
         }
         public void AddRtf(string rtf)
         {
-            Add(new GRTFCommand(Document, rtf));
+            if (!string.IsNullOrEmpty(rtf))
+                Add(new GRTFCommand(Document, rtf));
         }
         public void RecursiveFind<T>(List<T> l) where T : GRTFControl
         {

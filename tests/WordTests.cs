@@ -67,8 +67,8 @@ public class WordTests
     public void ReplaceIncludeTextChangesFileNames()
     {
         var document = Open();
-        ((IGDocumentIncludeText)document).ReplaceIncludeText("hlavicka", "paticka");
-        Assert.Contains(@"{\*\fldinst {\f0 INCLUDETEXT ""sablony/paticka.docx"" }}", Rtf(document));
+        ((IGDocumentIncludeText)document).ReplaceIncludeText(@"C:\sablony\hlavicka", @"D:\sablony\paticka");
+        Assert.Contains(@"{\*\fldinst {\f0 INCLUDETEXT ""D:\\\\sablony\\\\paticka.docx"" }}", Rtf(document));
     }
 
     [Fact]

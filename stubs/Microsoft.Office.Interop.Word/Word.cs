@@ -133,7 +133,7 @@ namespace Microsoft.Office.Interop.Word
                 Characters.Add(new Character(FieldMark, field));
             }
             else if (code.Trim().StartsWith("INCLUDETEXT") && code.Contains('"'))
-                Characters.Add(new Character(FieldMark, new Field(code.Split('"')[1], result)));
+                Characters.Add(new Character(FieldMark, new Field(code.Split('"')[1].Replace(@"\\", @"\"), result)));
             else
                 AddText(result);
         }
@@ -222,7 +222,7 @@ namespace Microsoft.Office.Interop.Word
                     rtf.Append(@"}}}}{\fldrslt {\f0\noproof " + Escape(f.Result) + "}}}");
                 }
                 else if (c.Inline is Field d)
-                    rtf.Append(@"{\field{\*\fldinst {\f0 INCLUDETEXT """ + Escape(d.LinkFormat.SourceFullName) + @""" }}{\fldrslt {\f0 " + Escape(d.Result) + "}}}");
+                    rtf.Append(@"{\field{\*\fldinst {\f0 INCLUDETEXT """ + Escape(d.LinkFormat.SourceFullName.Replace(@"\", @"\\")) + @""" }}{\fldrslt {\f0 " + Escape(d.Result) + "}}}");
                 else if (c.Value == SectionMark && section + 1 < Sections.Count)
                     AppendSection(rtf.Append(@"\sect"), Sections[++section], fonts);
                 else

@@ -54,5 +54,32 @@ public class DocxTests
         document.SaveToDefaultWordFormat("out.docx", s);
         Assert.Equal(Extracted, Data.Text(new GDocxDocument("out.docx", s).Extract()));
         Assert.Throws<NotSupportedException>(() => document.ReplaceHeader("x", "Arial", 10, Zarovnani.Left));
+
+        // typ hlavní části podle cílového názvu i u velkých písmen
+        Assert.Contains("wordprocessingml.template.main+xml", Part(Data.Save(document, "OUT.DOTX"), "[Content_Types].xml"));
+        s = new MemoryStream();
+        ((GDocxDocument)Data.Open("form.docx", "FORM.DOTM", true)).SaveToDefaultWordFormat("out.docm", s);
+        Assert.Contains("document.macroEnabled.main+xml", Part(s, "[Content_Types].xml"));
+    }
+
+    [Fact]
+    public void FeedLegacyFieldWhoseTextInputHoldsNoDefault()
+    {
+        var docx = new MemoryStream();
+        Data.Stream("form.docx").CopyTo(docx);
+        using (var zip = new ZipArchive(docx, ZipArchiveMode.Update, true))
+        {
+            ZipArchiveEntry entry = zip.GetEntry("word/document.xml");
+            string xml;
+            using (var reader = new StreamReader(entry.Open()))
+                xml = reader.ReadToEnd().Replace("<w:default w:val=\"D1\"/>", "<w:maxLength w:val=\"10\"/>");
+            entry.Delete();
+            using (var writer = new StreamWriter(zip.CreateEntry("word/document.xml").Open()))
+                writer.Write(xml);
+        }
+        docx.Position = 0;
+        var document = GDocument.Create("form.docx", docx, true);
+        document.Feed(Data.Row("Main", "CisloX", "Nove"));
+        Assert.Contains("<w:default w:val='Nove' />", Part(Data.Save(document, "out.docx"), "word/document.xml").Replace('"', '\''));
     }
 }

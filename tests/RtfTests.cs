@@ -53,6 +53,18 @@ public class RtfTests
     }
 
     [Fact]
+    public void FeedMacrobuttonNameSplitByInsrsidAndCharactersOutsideCodePage()
+    {
+        const string rtf = @"{\rtf1\ansi\ansicpg1250\deff0{\fonttbl{\f0 Arial;}}\pard "
+            + @"Podpis: {\field{\*\fldinst {\insrsid2 MACROBUTTON MSWField(Pod\insrsid3 pis) [podpis]}}{\fldrslt {\insrsid2 [podpis]}}}\par }";
+        var document = new GRTFDocument("zadost.rtf", new MemoryStream(Encoding.ASCII.GetBytes(rtf)));
+        document.Feed(Data.Row("Main", "Podpis", "Nová α"));
+        string saved = Data.Ascii(Data.Save(document, "out.rtf"));
+        Assert.Contains(@"MACROBUTTON MSWField(Podpis) Nov\'e1 \u945?}", saved);
+        Assert.Contains(@"{\fldrslt{Nov\'e1 \u945?}", saved);
+    }
+
+    [Fact]
     public void FeedRules()
     {
         var document = new GRTFDocument(Data.PathOf("form.rtf"));
@@ -78,6 +90,8 @@ public class RtfTests
         Assert.Equal((GRTFField.GFieldType.formfield, GRTFField.GMBType.field, "Text1"), (form.FieldType, form.MSWMBType, form.FieldName));
         Assert.Equal((GRTFField.GFieldType.macrobutton, "Poznamka", "#0f8fad5b-d9cb-469f-a165-70867728950e#pozn", "0f8fad5b-d9cb-469f-a165-70867728950e"),
             (macro.FieldType, macro.MSWName, macro.MSWNote, macro.MSWGuid));
+        Assert.Equal((GRTFField.GFieldType.formfield, "Jmeno"), (new GRTFField("MSWField: Jmeno").FieldType, new GRTFField("MSWField: Jmeno").MSWName));
+        Assert.Null(new GRTFField("Jmeno").MSWName);
     }
 
     [Fact]

@@ -97,7 +97,7 @@ namespace Telvovio.Documents
         #region Types
 
         private static List<System.Type> ms_Types = new List<Type>(); // statický paramet m_Types
-        private static bool ms_Loaded = false; // bool hodnota metody LoadTypes zda je načtena
+        private static volatile bool ms_Loaded = false; // bool hodnota metody LoadTypes zda je načtena
         /// <summary>
         /// Uložení e-types do statické metody
         /// </summary>
@@ -120,7 +120,6 @@ namespace Telvovio.Documents
                 {
                     if (!ms_Loaded)
                     {
-                        ms_Loaded = true;
                         Uri uri = new Uri(Assembly.GetExecutingAssembly().CodeBase);
                         if (!uri.IsFile)
                         {
@@ -144,6 +143,7 @@ namespace Telvovio.Documents
                             {
                             }
                         }
+                        ms_Loaded = true;
                     }
                 }
             }

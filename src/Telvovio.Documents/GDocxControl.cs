@@ -368,7 +368,7 @@ namespace Telvovio.Documents
             {
                 return false;
             }
-            if (defaultInput.SelectSingleNode(".//w:default", xmlNamespace).Attributes.GetNamedItem("w:val").Value.Trim() == "")
+            if ((defaultInput.SelectSingleNode(".//w:default", xmlNamespace)?.Attributes.GetNamedItem("w:val").Value.Trim() ?? "") == "")
             {
                 return false;
             }

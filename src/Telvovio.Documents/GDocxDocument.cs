@@ -178,9 +178,18 @@ namespace Telvovio.Documents
             string outputDocxPath = Path.Combine(GTempFiles.CreateTempDirectory(), "tmp" + "." + nameType); //random adresář
 
             string contentType = "";
-            if (nameType == "dotmx" || nameType == "dotm")
+            string targetType = Path.GetExtension(name).TrimStart('.').ToLowerInvariant(); //typ hlavní části podle cílového názvu
+            if (targetType == "dotmx" || targetType == "dotm")
             {
                 contentType = "application/vnd.ms-word.template.macroEnabledTemplate.main+xml";
+            }
+            else if (targetType == "docm")
+            {
+                contentType = "application/vnd.ms-word.document.macroEnabled.main+xml";
+            }
+            else if (targetType == "dotx")
+            {
+                contentType = "application/vnd.openxmlformats-officedocument.wordprocessingml.template.main+xml";
             }
             else
             {
@@ -283,12 +292,13 @@ namespace Telvovio.Documents
         /// <param name="s">Proud</param>
         public void SaveToDefaultWordFormat(string name, System.IO.Stream s)
         {
+            Microsoft.Office.Interop.Word.ApplicationClass application = null;
             try
             {
                 //originalStream - žádnou kopii - následně kopii ve stream.
                 //get base names - pro získání názvu bez určité přípony souboru
                 string randomFileName = Path.GetRandomFileName();
-                string oldNameExtension = oldname.Split('.').Last();
+                string oldNameExtension = oldname.Split('.').Last().ToLowerInvariant();
                 if (oldNameExtension == "dotm") { oldNameExtension = ("docm"); } else if (oldNameExtension == "dotx") { oldNameExtension = ("docx"); }
                 string outputDocxPath = Path.Combine(GTempFiles.CreateTempDirectory(), randomFileName.Remove(randomFileName.Length - 4) + '.' + oldNameExtension);
 
@@ -322,7 +332,7 @@ namespace Telvovio.Documents
                 else
                 {
                     //SaveAs word v js
-                    var application = new Microsoft.Office.Interop.Word.ApplicationClass();
+                    application = new Microsoft.Office.Interop.Word.ApplicationClass();
                     string tempNameConvert = Path.GetRandomFileName();
                     string outputDocxPathConverted = Path.Combine(GTempFiles.CreateTempDirectory(), tempNameConvert.Remove(tempNameConvert.Length - 4) + '.' + application.DefaultSaveFormat);
 
@@ -356,6 +366,16 @@ namespace Telvovio.Documents
             catch (System.Exception ex)
             {
                 throw new Telvovio.General.GException(33000006, 33050005, ex);
+            }
+            finally
+            {
+                //ukončení Wordu i při chybě převodu
+                if (application != null)
+                {
+                    object dNull = null;
+                    object dFalse = false;
+                    application.Quit(ref dFalse, ref dNull, ref dNull);
+                }
             }
 
 

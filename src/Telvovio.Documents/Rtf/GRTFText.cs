@@ -31,8 +31,11 @@ namespace Telvovio.Documents.Rtf {
                         sb.Append(@"\~");
                      else if (' ' <= c && c < 128)
                         sb.Append(c);
+                     else if (Document.Encoding.GetString(CharCode(c)) != c.ToString())
+                        sb.AppendFormat(@"\u{0}?", (short)c);
                      else
-                        sb.AppendFormat(@"\'{0:x2}", CharCode(c));
+                        foreach (byte b in CharCode(c))
+                           sb.AppendFormat(@"\'{0:x2}", b);
                      break;
                }
 
@@ -47,8 +50,8 @@ namespace Telvovio.Documents.Rtf {
          m_sText = text;
       }
 
-      int CharCode(char ch) {
-         return Document.Encoding.GetBytes(new char[] { ch })[0];
+      byte[] CharCode(char ch) {
+         return Document.Encoding.GetBytes(new char[] { ch });
       }
       /// <summary>
       /// Set the text value

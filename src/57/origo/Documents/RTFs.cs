@@ -364,9 +364,9 @@ namespace Telvovio.Documents.Rtf
         {
             if (!string.IsNullOrEmpty(value))
             {
-                m_name = value.Substring("MSWField:".Length).Trim();
-                if (value.StartsWith("MSWField"))
+                if (value.StartsWith("MSWField:"))
                 {
+                    m_name = value.Substring("MSWField:".Length).Trim();
                     s_fieldType = GFieldType.formfield;
                     s_mcType = GMBType.field;
                 }
@@ -423,7 +423,7 @@ namespace Telvovio.Documents.Rtf
                                         int le = InstanceType.IndexOf(')', l);
                                         if (le > 0)
                                         {
-                                            et = et.Substring(0, le + 1) + " ";
+                                            et = InstanceType.Substring(0, le + 1) + " ";
                                             (tt as GRTFText).SetText(et);
                                             delmode = true;
                                         }

@@ -8,7 +8,6 @@ using System.Reflection;
 using System.Text;
 using System.Xml.Serialization;
 using Telvovio.General;
-using MC = System.Collections.Generic.List<Telvovio.Documents.Rtf.GRTFControl>;
 
 namespace Telvovio.Documents.Rtf
 {
@@ -79,7 +78,7 @@ namespace Telvovio.Documents.Rtf
     /// 	
     public class GRTFGroup : GRTFControl
     {
-        protected MC m_tags = new MC();
+        protected List<GRTFControl> m_tags = new List<GRTFControl>();
         public List<GRTFControl> Tags { get { return m_tags; } }
         public GRTFGroup(GRTFParsedDocument doc) : base(doc) { }
         public void Clear()
@@ -119,7 +118,7 @@ namespace Telvovio.Documents.Rtf
                         l.Add(c as T);
                     }
                     else
-                        ((GRTFGroup)c).RecursiveFindFieldAndOptional<T>(l);
+                        gr.RecursiveFindFieldAndOptional<T>(l);
                 }
             }
         }
@@ -228,16 +227,16 @@ namespace Telvovio.Documents.Rtf
         private string m_ffname;
         private GRTFGroup m_valueGroup;
         private GRTFGroup m_instg;
-        private GMBType s_mcType;
-        private GFieldType s_fieldType;
+        private GMBType m_mbType;
+        private GFieldType m_fieldType;
 
         public GMBType MSWMBType
         {
             get
             {
-                if (s_mcType == GMBType.unknown)
+                if (m_mbType == GMBType.unknown)
                     setTypes();
-                return s_mcType;
+                return m_mbType;
             }
         }
 
@@ -245,9 +244,9 @@ namespace Telvovio.Documents.Rtf
         {
             get
             {
-                if (s_fieldType == GFieldType.unknown)
+                if (m_fieldType == GFieldType.unknown)
                     setTypes();
-                return s_fieldType;
+                return m_fieldType;
             }
         }
 
@@ -367,8 +366,8 @@ namespace Telvovio.Documents.Rtf
                 if (value.StartsWith("MSWField:"))
                 {
                     m_name = value.Substring("MSWField:".Length).Trim();
-                    s_fieldType = GFieldType.formfield;
-                    s_mcType = GMBType.field;
+                    m_fieldType = GFieldType.formfield;
+                    m_mbType = GMBType.field;
                 }
             }
         }
@@ -394,13 +393,13 @@ namespace Telvovio.Documents.Rtf
                 g.AddRtf(InstanceRtf);
                 for (; ; )
                 {
-                    bool first = false;
+                    bool afterFirst = false;
                     foreach (var t in value.Split('\n'))
                     {
-                        if (first)
+                        if (afterFirst)
                             g.Add(new GRTFCommand(Document, "\\par"));
                         else
-                            first = true;
+                            afterFirst = true;
                         g.Add(new GRTFText(Document, t));
                     }
                     if (FieldType == GFieldType.macrobutton && g != m_instg)
@@ -598,38 +597,38 @@ namespace Telvovio.Documents.Rtf
         {
             if (InstanceType.Equals("FORMTEXT", StringComparison.Ordinal))
             {
-                s_fieldType = GFieldType.formfield;
-                s_mcType = GMBType.field;
+                m_fieldType = GFieldType.formfield;
+                m_mbType = GMBType.field;
                 return;
             }
             if (InstanceType.StartsWith("MACROBUTTON MSWField(", StringComparison.Ordinal))
             {
-                s_fieldType = GFieldType.macrobutton;
-                s_mcType = GMBType.field;
+                m_fieldType = GFieldType.macrobutton;
+                m_mbType = GMBType.field;
                 return;
             }
             if (InstanceType.StartsWith("MACROBUTTON MSWBeginSectionBody(", StringComparison.Ordinal))
             {
-                s_fieldType = GFieldType.section;
-                s_mcType = GMBType.body;
+                m_fieldType = GFieldType.section;
+                m_mbType = GMBType.body;
                 return;
             }
             if (InstanceType.StartsWith("MACROBUTTON MSWEndSection(", StringComparison.Ordinal))
             {
-                s_fieldType = GFieldType.section;
-                s_mcType = GMBType.end;
+                m_fieldType = GFieldType.section;
+                m_mbType = GMBType.end;
                 return;
             }
             if (InstanceType.StartsWith("MACROBUTTON MSWBeginSectionHeader(", StringComparison.Ordinal))
             {
-                s_fieldType = GFieldType.section;
-                s_mcType = GMBType.header;
+                m_fieldType = GFieldType.section;
+                m_mbType = GMBType.header;
                 return;
             }
             if (InstanceType.StartsWith("MACROBUTTON MSWBeginSectionFooter(", StringComparison.Ordinal))
             {
-                s_fieldType = GFieldType.section;
-                s_mcType = GMBType.footer;
+                m_fieldType = GFieldType.section;
+                m_mbType = GMBType.footer;
                 return;
             }
         }
@@ -646,7 +645,7 @@ namespace Telvovio.Documents.Rtf
         private GRTFLexerTag m_tag;
         private string m_atext;
         private Stream m_input;
-        private char? poke;
+        private char? m_peeked;
         public Encoding Encoding
         {
             get
@@ -666,7 +665,7 @@ namespace Telvovio.Documents.Rtf
                 if (m_input == null || !m_input.CanSeek)
                     return -1;
                 long pp = m_input.Position;
-                if (poke != null)
+                if (m_peeked != null)
                     --pp;
                 return pp;
             }
@@ -689,8 +688,8 @@ namespace Telvovio.Documents.Rtf
         }
         private int PeekChar()
         {
-            if (poke != null)
-                return poke.Value;
+            if (m_peeked != null)
+                return m_peeked.Value;
             int c;
             do
             {
@@ -698,15 +697,15 @@ namespace Telvovio.Documents.Rtf
             } while (c >= 0 && c < 32);
             if (c >= 127)
                 c = m_enc.GetChars(new byte[] { (byte)c }, 0, 1)[0];
-            if (c >= 0) poke = (char)c;
+            if (c >= 0) m_peeked = (char)c;
             return c;
         }
         int ReadChar()
         {
-            if (poke != null)
+            if (m_peeked != null)
             {
-                int ret = (char)poke;
-                poke = null;
+                int ret = (char)m_peeked;
+                m_peeked = null;
                 return ret;
             }
             int c;
@@ -851,9 +850,9 @@ namespace Telvovio.Documents.Rtf
         public GRTFParsedDocument() : base(null)
         {
         }
-        public GRTFParsedDocument(GRTFLexer m_lex) : this()
+        public GRTFParsedDocument(GRTFLexer lex) : this()
         {
-            this.m_lex = m_lex;
+            this.m_lex = lex;
         }
 
     }

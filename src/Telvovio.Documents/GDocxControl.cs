@@ -22,7 +22,7 @@ namespace Telvovio.Documents
             byte[] buffer = new byte[4096];
             int b = 0;
 
-            while ((b = source.Read(buffer, 0, 4096)) > 0)
+            while ((b = source.Read(buffer, 0, buffer.Length)) > 0)
             {
                 target.Write(buffer, 0, b);
             }
@@ -359,7 +359,7 @@ namespace Telvovio.Documents
         private static bool IsItemEndWithoutX(GDocxItem item)
         {
             // musí být minimálně nastavit dokument, aby se správně nastavily proměnné v komponentach - jinak raději vrátím true
-            return item.Name.ToString().Substring(item.Name.ToString().Length - 1, 1) != "X";
+            return item.Name.Substring(item.Name.Length - 1, 1) != "X";
         }
 
         private static bool IsFillDefaultValue(XmlNode defaultInput, XmlNamespaceManager xmlNamespace)

@@ -101,12 +101,12 @@ namespace Telvovio.Documents.Doc
       }
       var ds = new GDocumentDataSet();
       foreach (word.FormField field in m_doc.FormFields) {
-        var statusText = (field as word.FormField).StatusText;
+        var statusText = field.StatusText;
         if (statusText.StartsWith("MSWField: ")) {
           var name = statusText.Substring(10);
-          ds.AddValue(name,(field as word.FormField).Result);
+          ds.AddValue(name,field.Result);
         } else if (field.Name.Length > 0) {
-          ds.AddValue((field as word.FormField).Name, (field as word.FormField).Result);
+          ds.AddValue(field.Name, field.Result);
         }
       }
       return ds;
@@ -117,7 +117,7 @@ namespace Telvovio.Documents.Doc
         throw new GArgumentNullException(21000018);
       }
       foreach (word.FormField field in m_doc.FormFields) {
-        SetField(field as word.FormField, data);
+        SetField(field, data);
       }
     }
 
@@ -136,7 +136,7 @@ namespace Telvovio.Documents.Doc
       } 
 
       foreach (word.Section section in m_doc.Sections) {
-        word.HeaderFooter oHeader = (section as word.Section).Headers[word.WdHeaderFooterIndex.wdHeaderFooterPrimary];
+        word.HeaderFooter oHeader = section.Headers[word.WdHeaderFooterIndex.wdHeaderFooterPrimary];
         oHeader.Range.Text = text;
         oHeader.Range.Font.Name = fontName;
         oHeader.Range.Font.Size = fontSize;
@@ -288,9 +288,9 @@ namespace Telvovio.Documents.Doc
       }
       if (data.Table.Columns.Contains(f.Name)) {
         var newValue = data[f.Name].ToString();
-        bool neniVyplnena = (f.Result.ToString()=="");
+        bool neniVyplnena = (f.Result=="");
         SetFieldResult(f, newValue);
-        if (f.Name.ToString().Substring(f.Name.ToString().Length-1,1)!="X" | neniVyplnena)
+        if (f.Name.Substring(f.Name.Length-1,1)!="X" | neniVyplnena)
           SetFieldDefault(f, newValue);
         return;
       }
@@ -337,20 +337,20 @@ namespace Telvovio.Documents.Doc
       if (akce != null) {
         foreach (var str in akce.Split(new string[] { "|" }, StringSplitOptions.RemoveEmptyEntries)) {
           var akci = str.Split(new string[] { "#" }, StringSplitOptions.RemoveEmptyEntries);
-          switch (akci[0].ToString().ToLower()) {
+          switch (akci[0].ToLower()) {
             case "protectedforforms":
-              int section = Int16.Parse(akci[1].ToString());
-              int protect = Int16.Parse(akci[2].ToString());
+              int section = Int16.Parse(akci[1]);
+              int protect = Int16.Parse(akci[2]);
               //Zamceni nebo odemceni
               ProtectedForForms(section, protect);
               break;
             case "protect":
-              int type = Int16.Parse(akci[1].ToString());
-              int noreset = Int16.Parse(akci[2].ToString());
+              int type = Int16.Parse(akci[1]);
+              int noreset = Int16.Parse(akci[2]);
               string password = "";
               //Heslo
               if (akci.Length > 3) {
-                password = akci[3].ToString();
+                password = akci[3];
                 Protect(type, noreset, password);
               } else
                 Protect(type, noreset, "");

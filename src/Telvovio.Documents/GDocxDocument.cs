@@ -49,7 +49,7 @@ namespace Telvovio.Documents
                 Log.Log(GLogLevel.Info, "Vytvořena třída GDocxDocument " );
 
                 //použití kopírovaného proudu
-                using (var memoryDoc = memoryStream)
+                using (memoryStream)
                 {
                     Package packageStream = Package.Open(memoryStream, FileMode.Open, FileAccess.ReadWrite); //proud packagingu
 
@@ -305,8 +305,7 @@ namespace Telvovio.Documents
 
                 //SaveAs
 
-                FileStream fileStream;
-                using (fileStream = new FileStream(outputDocxPath, FileMode.OpenOrCreate, FileAccess.Write))
+                using (FileStream fileStream = new FileStream(outputDocxPath, FileMode.OpenOrCreate, FileAccess.Write))
                 {
                     SaveTo('.' + oldNameExtension, fileStream);
 
@@ -318,8 +317,8 @@ namespace Telvovio.Documents
                 //convert pokud to nedokáže aplikace
 
                 //konce upravených souborů dokáže samotný systém
-                string newna = name.Split('.').Last().ToLower();
-                if (newna == "docx" || newna == "dotx" || newna == "docm")
+                string newNameExtension = name.Split('.').Last().ToLower();
+                if (newNameExtension == "docx" || newNameExtension == "dotx" || newNameExtension == "docm")
                 {
                     //using kvůli vyhnutí GC
                     using (FileStream fileStreamSuccessfull = new FileStream(outputDocxPath, FileMode.Open, FileAccess.Read))
@@ -336,15 +335,13 @@ namespace Telvovio.Documents
                     string tempNameConvert = Path.GetRandomFileName();
                     string outputDocxPathConverted = Path.Combine(GTempFiles.CreateTempDirectory(), tempNameConvert.Remove(tempNameConvert.Length - 4) + '.' + application.DefaultSaveFormat);
 
-                    object t = System.Reflection.Missing.Value;
+                    object missing = System.Reflection.Missing.Value;
                     FileInfo outputDocx = new FileInfo(outputDocxPath);
 
                     application.Documents.Open(outputDocx.FullName);
 
                     //settings default name and save the converted file
-                    object missing = System.Reflection.Missing.Value;
-
-                    application.ActiveDocument.SaveAs(outputDocxPathConverted, t, t, t, false, t, t, t, t, t, t, missing, missing, missing, missing, missing);
+                    application.ActiveDocument.SaveAs(outputDocxPathConverted, missing, missing, missing, false, missing, missing, missing, missing, missing, missing, missing, missing, missing, missing, missing);
 
                     //zavření otevřeného dokumentu v APP
                     application.ActiveDocument.Close(ref missing, ref missing, ref missing);

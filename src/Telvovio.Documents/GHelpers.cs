@@ -15,25 +15,25 @@ namespace Telvovio.Documents
             //https://stackoverflow.com/a/14489047
             try
             {
-                string[] Suffix = { "GB", "MB", "KB", "B" };
-                long GB = (long)Math.Pow(1024, Suffix.Length - 1); //vypočtení největší přípony z pole 
-                foreach (string i in Suffix)
+                string[] suffixes = { "GB", "MB", "KB", "B" };
+                long unit = (long)Math.Pow(1024, suffixes.Length - 1); //vypočtení největší přípony z pole 
+                foreach (string suffix in suffixes)
                 {
-                    if (bytes > GB)
+                    if (bytes > unit)
                     {
 
-                        if (GB == 1)
+                        if (unit == 1)
                         {
-                            return string.Format("{0:##} {1}", bytes, i);
+                            return string.Format("{0:##} {1}", bytes, suffix);
                         }
-                        decimal divideSpaceByte = decimal.Divide(bytes, GB);
+                        decimal divideSpaceByte = decimal.Divide(bytes, unit);
                         if (divideSpaceByte >= 100)
-                            return string.Format("{0:##} {1}", divideSpaceByte, i);  //nejbližší čisté číslo od 99
+                            return string.Format("{0:##} {1}", divideSpaceByte, suffix);  //nejbližší čisté číslo od 99
                         if (divideSpaceByte >= 10) //nejbližší čisté číslo od 9
-                            return string.Format("{0:##.0} {1}", divideSpaceByte, i);
-                        return string.Format("{0:##.00} {1}", divideSpaceByte, i); //určení čísla které je v menším než decimalním prostoru jenž zbyl
+                            return string.Format("{0:##.0} {1}", divideSpaceByte, suffix);
+                        return string.Format("{0:##.00} {1}", divideSpaceByte, suffix); //určení čísla které je v menším než decimalním prostoru jenž zbyl
                     }
-                    GB = GB / 1024; //nastavení nové hodnoty na dle přípony
+                    unit = unit / 1024; //nastavení nové hodnoty na dle přípony
                 }
                 return "0 B";//pokud velikost není větší než 1 B
             }
